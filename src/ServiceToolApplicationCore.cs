@@ -3,7 +3,6 @@ using Nokia.CareSuite.Connectivity;
 using Nokia.CareSuite.DeviceSupportAccess;
 using Nokia.CareSuite.Framework;
 using Nokia.CareSuite.Framework.Diagnostics;
-using Nokia.CareSuite.Framework.Model;
 using Nokia.CareSuite.Framework.StatusNotificationManagement;
 using Nokia.CareSuite.ServiceToolFramework.ActionReportLogging;
 using Nokia.CareSuite.ServiceToolFramework.FeatureConfiguration;

@@ -1,11 +1,5 @@
 using Nokia.CareSuite.Framework.Diagnostics;
-using Nokia.CareSuite.Framework.Model;
-using Nokia.CareSuite.Framework.Platform;
-using Nokia.CareSuite.ServiceToolFramework.ProductCompatibilityServings;
-using Nokia.Diagnostics.ServiceToolAppInfoManager;
-using Nokia.Diagnostics.SupportedDevices;
 using Nokia.CareSuite.ServiceToolFramework.SupportedDevices;
-using Nokia.CareSuite.Framework.PersistentData;
 
 namespace Nokia.CareSuite.ServiceToolFramework
 {

@@ -5,7 +5,6 @@ using System.Xml;
 using Nokia.CareSuite.Connectivity;
 using Nokia.CareSuite.DeviceSupportAccess;
 using Nokia.CareSuite.Framework;
-using Nokia.CareSuite.Framework.Model;
 using Nokia.CareSuite.Framework.Preferences;
 using Nokia.CareSuite.Framework.StatusNotificationManagement;
 using Nokia.CareSuite.ServiceToolFramework.ActionReportLogging;

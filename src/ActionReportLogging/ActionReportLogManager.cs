@@ -1,11 +1,7 @@
 using Nokia.CareSuite.Framework.Diagnostics;
-using Nokia.CareSuite.Framework.Model;
-using Nokia.CareSuite.Framework.PersistentData;
 using Nokia.CareSuite.Framework.Preferences;
 using Nokia.CareSuite.Framework.Service;
 using Nokia.CareSuite.Connectivity;
-using Nokia.Diagnostics.ServiceToolAppInfoManager;
-using Nokia.Diagnostics.SupportedDevices;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -362,9 +358,8 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                 {
                     DateTime folderDate;
                     string folderPath = dirs[i];
-                    // Takes the text after the last backslash as the folder name; a path without a
-                    // backslash yields the whole path.
-                    string folderName = folderPath.Substring(folderPath.LastIndexOf('\\') + 1, folderPath.Length - folderPath.LastIndexOf('\\') - 1);
+                    // Takes the text after the last backslash or slash as the folder name.
+                    string folderName = System.IO.Path.GetFileName(folderPath);
                     // Only folders whose names parse as dates are candidates, so other folders are
                     // never deleted.
                     if (DateTime.TryParse(folderName, out folderDate))
@@ -405,10 +400,13 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                         CareSuiteTracer<ActionReportLogManager>.WriteError(exception, "log creation for device while initializing logging");
                     }
                 }
-                // Attached after the existing devices are handled; running this again, for example
-                // after Enabled changes, attaches the handlers a second time.
+                // Attached after the existing devices are handled; each handler is detached first,
+                // so running this again, for example after Enabled changes, attaches it only once.
+                DeviceManager.DeviceIdentified -= OnDeviceIdentified;
                 DeviceManager.DeviceIdentified += OnDeviceIdentified;
+                DeviceManager.DeviceInitialized -= OnDeviceInitialized;
                 DeviceManager.DeviceInitialized += OnDeviceInitialized;
+                DeviceManager.DeviceRemoved -= OnDeviceRemoved;
                 DeviceManager.DeviceRemoved += OnDeviceRemoved;
             }
             catch (Exception exception)

@@ -867,6 +867,10 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                             File.Delete(this.logFile);
                         }
                     }
+
+                    // The report now lives at the new path, so a later write does not look for the
+                    // old copy again.
+                    this.logFile = filePath;
                 }
             }
 
