@@ -182,10 +182,7 @@ namespace ServiceToolFramework.Tests
         {
             using (Host host = new Host().Start())
             {
-                Directory.CreateDirectory(host.LogsFolder);
-                string blocker = Path.Combine(host.LogsFolder, "blocker");
-                File.WriteAllText(blocker, string.Empty);
-                host.Preference<string>("CommonLogs/CommonLogsLocation").Value = blocker;
+                string blocker = host.BlockLogsLocation();
                 Device device = Host.NewDevice();
                 host.Devices.ConnectDevice(device);
                 IActionReportLog log = host.Service<ActionReportLogManager>().GetLog(device);
@@ -213,10 +210,7 @@ namespace ServiceToolFramework.Tests
         {
             using (Host host = new Host().Start())
             {
-                Directory.CreateDirectory(host.LogsFolder);
-                string blocker = Path.Combine(host.LogsFolder, "blocker");
-                File.WriteAllText(blocker, string.Empty);
-                host.Preference<string>("CommonLogs/CommonLogsLocation").Value = blocker;
+                string blocker = host.BlockLogsLocation();
                 Device device = Host.NewDevice();
                 host.Devices.ConnectDevice(device);
                 IActionReportLog log = host.Service<ActionReportLogManager>().GetLog(device);

@@ -83,6 +83,18 @@ namespace ServiceToolFramework.Tests
         internal string ReportFile(string id, string day = null) =>
             Path.Combine(LogsFolder, "ActionReport", day ?? Today, "Phone (T-1)", id + "_action_report.xml");
 
+        /// <summary>
+        /// Points the logs location at a file, so that writing a report fails.
+        /// </summary>
+        internal string BlockLogsLocation()
+        {
+            Directory.CreateDirectory(LogsFolder);
+            string blocker = Path.Combine(LogsFolder, "blocker");
+            File.WriteAllText(blocker, string.Empty);
+            Preference<string>("CommonLogs/CommonLogsLocation").Value = blocker;
+            return blocker;
+        }
+
         public void Dispose()
         {
             try
