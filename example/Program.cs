@@ -45,6 +45,14 @@ namespace Example
             deviceManager.ConnectDevice(device);
 
             IActionReportLog log = actionReportLogManager.GetLog(device);
+            if (log == null)
+            {
+                Console.WriteLine("No action report is kept for a phone without an IMEI.");
+                deviceManager.RemoveDevice(device);
+                loader.ApplicationCore.Dispose();
+                return 1;
+            }
+
             foreach (string line in args.Skip(5))
             {
                 log.WriteEvent(line);
