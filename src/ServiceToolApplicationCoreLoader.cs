@@ -320,9 +320,10 @@ namespace Nokia.CareSuite.ServiceToolFramework
             DeviceSupportAccessorProvider deviceSupportAccessorProvider =
                 this.ApplicationCore.ServiceManager.GetService<DeviceSupportAccessorProvider>();
 
-            // Set the default device support accessor.
+            // Set the default device support accessor; with none loaded it stays null and the
+            // device manager follows TreatNoDeviceSupportAccessorAsError.
             devicePipelineConfiguration.DefaultDeviceSupportAccessor =
-                deviceSupportAccessorProvider.DeviceSupportAccessors[0];
+                deviceSupportAccessorProvider.DeviceSupportAccessors.Count > 0 ? deviceSupportAccessorProvider.DeviceSupportAccessors[0] : null;
 
             // Add the plugIn loaded DeviceSupportAccessors to the pipelineConfiguration
             // for the compatibility setting purpose.

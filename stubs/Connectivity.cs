@@ -56,6 +56,20 @@ namespace Nokia.CareSuite.Connectivity
         public DeviceSupportAccessorProvider DeviceSupportAccessorProvider { get; set; }
 
         /// <summary>
+        /// Without a default device support accessor it does not start when the pipeline
+        /// configuration treats that as an error.
+        /// </summary>
+        public override void StartService()
+        {
+            if (this.DevicePipelineConfiguration.TreatNoDeviceSupportAccessorAsError && this.DevicePipelineConfiguration.DefaultDeviceSupportAccessor == null)
+            {
+                throw new InvalidOperationException("No device support accessor is loaded.");
+            }
+
+            base.StartService();
+        }
+
+        /// <summary>
         /// The device joins Devices, then it is reported identified and initialized.
         /// </summary>
         public void ConnectDevice(IDevice device)

@@ -164,11 +164,21 @@ namespace ServiceToolFramework.Tests
 
             using (Host host = new Host(first.LogsFolder, new string[0]).Start())
             {
+                ActionReportLogManager manager = host.Service<ActionReportLogManager>();
+                Device prefixOfItsImei = Host.NewDevice(imei: "35000000000000");
+                host.Devices.ConnectDevice(prefixOfItsImei);
+                Assert.DoesNotContain("first visit", SecondColumns(manager.GetLog(prefixOfItsImei)));
+                host.Devices.RemoveDevice(prefixOfItsImei);
+
                 host.Devices.ConnectDevice(device);
-                IActionReportLog log = host.Service<ActionReportLogManager>().GetLog(device);
+                IActionReportLog log = manager.GetLog(device);
+                bool failed = false;
+                log.WritingFailed += (sender, e) => failed = true;
                 log.WriteEvent("second visit");
+                manager.RetryWriting("_imei350000000000001");
                 host.Devices.RemoveDevice(device);
 
+                Assert.False(failed);
                 Assert.Contains("first visit", SecondColumns(log));
                 string report = File.ReadAllText(host.ReportFile("_imei350000000000001"));
                 Assert.Contains("first visit", report);
@@ -223,8 +233,14 @@ namespace ServiceToolFramework.Tests
                 Assert.Equal(1, cleared);
                 Assert.Equal(new[] { blocker }, Directory.GetFileSystemEntries(host.LogsFolder));
 
-                // The exit write at shutdown tries the held report again.
-                host.Preference<string>("CommonLogs/CommonLogsLocation").Value = host.LogsFolder;
+                // Nobody watches this log: cancelling it and failing to write it, at removal and at
+                // the shutdown's write of every held report, throw nothing.
+                Device unwatched = Host.NewDevice(imei: "350000000000002");
+                host.Devices.ConnectDevice(unwatched);
+                host.Service<ActionReportLogManager>().CancelWriting("_imei350000000000002");
+                host.Devices.RemoveDevice(unwatched);
+                host.Loader.ApplicationCore.Dispose();
+                Assert.Equal(ServiceState.Stopped, host.Service<ActionReportLogManager>().ServiceState);
             }
         }
 

@@ -91,6 +91,7 @@ namespace ServiceToolFramework.Tests
             Directory.CreateDirectory(LogsFolder);
             string blocker = Path.Combine(LogsFolder, "blocker");
             File.WriteAllText(blocker, string.Empty);
+            Preference<bool>("CommonLogs/UseDefaultFolder").Value = false;
             Preference<string>("CommonLogs/CommonLogsLocation").Value = blocker;
             return blocker;
         }

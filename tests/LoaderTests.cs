@@ -164,8 +164,14 @@ namespace ServiceToolFramework.Tests
                     configuration.OnlySupportDevicesInSupportedDevicesList = false;
                 };
 
-                host.Start();
+                host.Loader.InitializeApplicationCore();
+                host.Loader.StartServices();
+                // No device-support plug-in is installed.
+                host.Service<DeviceSupportAccessorProvider>().DeviceSupportAccessors.Clear();
+                host.Loader.StartDeviceManager();
 
+                Assert.Equal(ServiceState.Started, host.Devices.ServiceState);
+                Assert.Null(host.Devices.DevicePipelineConfiguration.DefaultDeviceSupportAccessor);
                 Assert.False(host.Devices.DevicePipelineConfiguration.TreatNoDeviceSupportAccessorAsError);
                 Assert.True(onlySupportedSeenByDelegate);
                 Assert.False(host.Devices.DevicePipelineConfiguration.OnlySupportDevicesInSupportedDevicesList);

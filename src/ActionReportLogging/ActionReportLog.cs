@@ -129,8 +129,12 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
         public void WriteEvent(IList<LogItemSimple> list)
         {
             // Every row except the last is added without scrolling; only the last asks the view to
-            // scroll, which limits refreshes to one. The list must hold at least one item, because
-            // an empty list makes list.Count - 1 equal -1 and the indexer throws.
+            // scroll, which limits refreshes to one. An empty list adds nothing.
+            if (list.Count == 0)
+            {
+                return;
+            }
+
             for (int loop = 0; loop < list.Count - 1; loop++)
             {
                 LogItem item = new LogItem(Id, list[loop].FirstColumn, list[loop].SecondColumn);
@@ -202,9 +206,10 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
         /// </summary>
         internal void ClearItems()
         {
-            // This throws NullReferenceException when no handler is attached, unlike
-            // ReportRemovedProduct, which checks first.
-            ClearAllItems(this, null);
+            if (ClearAllItems != null)
+            {
+                ClearAllItems(this, null);
+            }
         }
 
         /// <summary>
@@ -215,7 +220,10 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
         internal void InformFailure(string strConnectionId, HeaderInfo header, string strFilePath, string strMessage, bool exit)
         {
             ActionReportWritingFailedEventArgs args = new ActionReportWritingFailedEventArgs(strConnectionId, strFilePath);
-            WritingFailed(this, args);
+            if (WritingFailed != null)
+            {
+                WritingFailed(this, args);
+            }
         }
 
         /// <summary>

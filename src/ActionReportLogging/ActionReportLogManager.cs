@@ -270,6 +270,12 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                     DeviceManager.DeviceRemoved -= OnDeviceRemoved;
                 }
 
+                if (PreferencesManager != null)
+                {
+                    // Subscribed again by ReadPreferences when the service starts.
+                    PreferencesManager.PreferenceChanged -= OnPreferenceChanged;
+                }
+
                 base.StopService();
                 CareSuiteTracer<ActionReportLogManager>.WriteInformation("ActionReportLogManager service has stopped.");
             }
@@ -537,10 +543,15 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                         UseDefaultFolder = (e.Preference as Preference<bool>).Value;
                         break;
                     case PreferenceFullNameLogLocation:
+                        // While the default folder is in use, the location keeps its DefaultValue.
+                        if (UseDefaultFolder)
+                        {
+                            break;
+                        }
+
                         string folderFromPreference = PreferencesManager.GetPreference<string>(PreferenceFullNameFolder).Value;
                         // Recombined with the folder preference in the same way as
-                        // GetUserDefinedLogLocation, but applied even when the default folder is
-                        // in use.
+                        // GetUserDefinedLogLocation.
                         StorageFolder = System.IO.Path.Combine(EnvironmentVariableExpander.Expand((e.Preference as Preference<string>).Value), folderFromPreference);
                         break;
                     case PreferenceFullNameStorageTime:

@@ -433,7 +433,7 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                     autoItems = tmpArray14;
                     break;
                 case AutoInsertionType.ExistingOnDisconnection:
-                    string[,] tmpArray15 = { { string.Empty, string.Empty } };
+                    string[,] tmpArray15 = { { " ", " " } };
                     autoItems = tmpArray15;
                     break;
                 case AutoInsertionType.EmptyOnConnection:
@@ -718,9 +718,8 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                     if (!string.IsNullOrEmpty(baseDirectory))
                     {
                         DirectoryInfo info = new DirectoryInfo(baseDirectory);
-                        // The wildcard also matches ids that merely start with this id, for
-                        // example "42" matching "421_action_report.xml".
-                        id = actionReportLogId + "*_action_report.xml";
+                        // The exact name, so "42" does not match "421_action_report.xml".
+                        id = actionReportLogId + "_action_report.xml";
                         validFiles = info.GetFiles(id);
                         if (validFiles.Length > 0)
                         {

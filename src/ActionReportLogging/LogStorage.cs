@@ -182,14 +182,17 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
 
                     proxy.IsFileWritingTried = true;
 
-                    // On failure the manager must return a log for this id, otherwise the
-                    // InformFailure call throws. The IsExit value set here is passed on to the
-                    // next removal write.
+                    // On failure the log for this id, if the manager still holds it, is told. The
+                    // IsExit value set here is passed on to the next removal write.
                     if (!isOk)
                     {
                         IsExit = isExit;
                         ActionReportLog actionReportLog = actionReportLogManager.GetLogByLogId(actionReportLogId);
-                        actionReportLog.InformFailure(actionReportLogId, header, triedFilePath, string.Empty, isExit);
+                        if (actionReportLog != null)
+                        {
+                            actionReportLog.InformFailure(actionReportLogId, header, triedFilePath, string.Empty, isExit);
+                        }
+
                         proxy.IsFileWritingFailed = true;
                     }
                     else
