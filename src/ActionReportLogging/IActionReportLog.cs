@@ -4,8 +4,8 @@ using System.Collections.ObjectModel;
 namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
 {
     /// <summary>
-    /// Ways a log can be inserted automatically; no member is read in the code shown here, so the
-    /// meaning rests on the names.
+    /// The automatic rows LogFileProxy adds to or removes from a report: the header of a new, an
+    /// existing or an empty report file on connection, and the separator on disconnection.
     /// </summary>
     internal enum AutoInsertionType
     {

@@ -37,12 +37,12 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
         #region Fields
 
         /// <summary>
-        /// X method deserializer.
+        /// XML deserializer.
         /// </summary>
         private System.Xml.Serialization.XmlSerializer deserializer = new System.Xml.Serialization.XmlSerializer(typeof(LogItem[]));
 
         /// <summary>
-        /// X method serializer.
+        /// XML serializer.
         /// </summary>
         private System.Xml.Serialization.XmlSerializer serializer = new System.Xml.Serialization.XmlSerializer(typeof(LogItem[]));
 
@@ -197,22 +197,21 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
             switch (type)
             {
                 case AutoInsertionType.NewOnConnection:
-                    string[,] tmpArray00 = new string[6 - autoItemsForDeadProductOffset, 2];
-                    tmpArray00[0, 0] = Resources.ModelNameText;
-                    tmpArray00[0, 1] = this.HeaderInfo.ModelName;
-                    tmpArray00[1, 0] = Resources.SerialNumberText;
-                    tmpArray00[1, 1] = this.HeaderInfo.SerialNumber;
+                    autoItems = new string[6 - autoItemsForDeadProductOffset, 2];
+                    autoItems[0, 0] = Resources.ModelNameText;
+                    autoItems[0, 1] = this.HeaderInfo.ModelName;
+                    autoItems[1, 0] = Resources.SerialNumberText;
+                    autoItems[1, 1] = this.HeaderInfo.SerialNumber;
                     if (autoItemsForDeadProductOffset == 0)
                     {
-                        tmpArray00[2, 0] = Resources.PSNText;
-                        tmpArray00[2, 1] = this.HeaderInfo.PSN;
+                        autoItems[2, 0] = Resources.PSNText;
+                        autoItems[2, 1] = this.HeaderInfo.PSN;
                     }
 
-                    tmpArray00[3 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
-                    tmpArray00[3 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
-                    tmpArray00[4 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
-                    tmpArray00[4 - autoItemsForDeadProductOffset, 1] = currentDateAsString + " " + currentTimeAsString;
-                    autoItems = tmpArray00;
+                    autoItems[3 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
+                    autoItems[3 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
+                    autoItems[4 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
+                    autoItems[4 - autoItemsForDeadProductOffset, 1] = currentDateAsString + " " + currentTimeAsString;
                     break;
 
                 case AutoInsertionType.ExistingOnConnection:
@@ -220,32 +219,30 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                     // different device gets an empty spacer row first, then its own header.
                     if (!isSameDevice)
                     {
-                        string[,] tmpArray01 = new string[7 - autoItemsForDeadProductOffset, 2];
-                        tmpArray01[0, 0] = string.Empty;
-                        tmpArray01[0, 1] = string.Empty;
-                        tmpArray01[1, 0] = Resources.ModelNameText;
-                        tmpArray01[1, 1] = this.HeaderInfo.ModelName;
-                        tmpArray01[2, 0] = Resources.SerialNumberText;
-                        tmpArray01[2, 1] = this.HeaderInfo.SerialNumber;
+                        autoItems = new string[7 - autoItemsForDeadProductOffset, 2];
+                        autoItems[0, 0] = string.Empty;
+                        autoItems[0, 1] = string.Empty;
+                        autoItems[1, 0] = Resources.ModelNameText;
+                        autoItems[1, 1] = this.HeaderInfo.ModelName;
+                        autoItems[2, 0] = Resources.SerialNumberText;
+                        autoItems[2, 1] = this.HeaderInfo.SerialNumber;
                         if (autoItemsForDeadProductOffset == 0)
                         {
-                            tmpArray01[3, 0] = Resources.PSNText;
-                            tmpArray01[3, 1] = this.HeaderInfo.PSN;
+                            autoItems[3, 0] = Resources.PSNText;
+                            autoItems[3, 1] = this.HeaderInfo.PSN;
                         }
 
-                        tmpArray01[4 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
-                        tmpArray01[4 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
-                        tmpArray01[5 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
-                        tmpArray01[5 - autoItemsForDeadProductOffset, 1] = currentDateAsString + " " + currentTimeAsString;
-                        autoItems = tmpArray01;
+                        autoItems[4 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
+                        autoItems[4 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
+                        autoItems[5 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
+                        autoItems[5 - autoItemsForDeadProductOffset, 1] = currentDateAsString + " " + currentTimeAsString;
                     }
 
                     break;
                 case AutoInsertionType.ExistingOnDisconnection:
                     // The disconnection separator is a row of two spaces. It is skipped when the
                     // list is empty or its last row has both columns empty.
-                    string[,] tmpArray02 = { { " ", " " } };
-                    autoItems = tmpArray02;
+                    autoItems = new string[,] { { " ", " " } };
                     if (this.IsTheLastItemEmpty())
                     {
                         autoItems = null;
@@ -253,23 +250,21 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
 
                     break;
                 case AutoInsertionType.EmptyOnConnection:
-                    string[,] tmpArray03 = new string[6 - autoItemsForDeadProductOffset, 2];
-                    tmpArray03[0, 0] = Resources.ModelNameText;
-                    tmpArray03[0, 1] = this.HeaderInfo.ModelName;
-                    tmpArray03[1, 0] = Resources.SerialNumberText;
-                    tmpArray03[1, 1] = this.HeaderInfo.SerialNumber;
+                    autoItems = new string[6 - autoItemsForDeadProductOffset, 2];
+                    autoItems[0, 0] = Resources.ModelNameText;
+                    autoItems[0, 1] = this.HeaderInfo.ModelName;
+                    autoItems[1, 0] = Resources.SerialNumberText;
+                    autoItems[1, 1] = this.HeaderInfo.SerialNumber;
                     if (autoItemsForDeadProductOffset == 0)
                     {
-                        tmpArray03[2, 0] = Resources.PSNText;
-                        tmpArray03[2, 1] = this.HeaderInfo.PSN;
+                        autoItems[2, 0] = Resources.PSNText;
+                        autoItems[2, 1] = this.HeaderInfo.PSN;
                     }
 
-                    tmpArray03[3 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
-                    tmpArray03[3 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
-                    tmpArray03[4 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
-                    tmpArray03[4 - autoItemsForDeadProductOffset, 1] = currentDateAsString + " " + currentTimeAsString;
-
-                    autoItems = tmpArray03;
+                    autoItems[3 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
+                    autoItems[3 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
+                    autoItems[4 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
+                    autoItems[4 - autoItemsForDeadProductOffset, 1] = currentDateAsString + " " + currentTimeAsString;
                     break;
             }
 
@@ -391,70 +386,66 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
             switch (type)
             {
                 case AutoInsertionType.NewOnConnection:
-                    string[,] tmpArray13 = new string[7 - autoItemsForDeadProductOffset, 2];
-                    tmpArray13[0, 0] = Resources.ModelNameText;
-                    tmpArray13[0, 1] = this.HeaderInfo.ModelName;
-                    tmpArray13[1, 0] = Resources.SerialNumberText;
-                    tmpArray13[1, 1] = this.HeaderInfo.SerialNumber;
+                    autoItems = new string[7 - autoItemsForDeadProductOffset, 2];
+                    autoItems[0, 0] = Resources.ModelNameText;
+                    autoItems[0, 1] = this.HeaderInfo.ModelName;
+                    autoItems[1, 0] = Resources.SerialNumberText;
+                    autoItems[1, 1] = this.HeaderInfo.SerialNumber;
                     if (autoItemsForDeadProductOffset == 0)
                     {
-                        tmpArray13[2, 0] = Resources.PSNText;
-                        tmpArray13[2, 1] = this.HeaderInfo.PSN;
+                        autoItems[2, 0] = Resources.PSNText;
+                        autoItems[2, 1] = this.HeaderInfo.PSN;
                     }
 
-                    tmpArray13[3 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
-                    tmpArray13[3 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
-                    tmpArray13[4 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
-                    tmpArray13[4 - autoItemsForDeadProductOffset, 1] = currentDateAsString;
-                    tmpArray13[5 - autoItemsForDeadProductOffset, 0] = Resources.TimeText;
-                    tmpArray13[5 - autoItemsForDeadProductOffset, 1] = currentTimeAsString;
-                    autoItems = tmpArray13;
+                    autoItems[3 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
+                    autoItems[3 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
+                    autoItems[4 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
+                    autoItems[4 - autoItemsForDeadProductOffset, 1] = currentDateAsString;
+                    autoItems[5 - autoItemsForDeadProductOffset, 0] = Resources.TimeText;
+                    autoItems[5 - autoItemsForDeadProductOffset, 1] = currentTimeAsString;
                     break;
                 case AutoInsertionType.ExistingOnConnection:
-                    string[,] tmpArray14 = new string[8 - autoItemsForDeadProductOffset, 2];
-                    tmpArray14[0, 0] = string.Empty;
-                    tmpArray14[0, 1] = string.Empty;
-                    tmpArray14[1, 0] = Resources.ModelNameText;
-                    tmpArray14[1, 1] = this.HeaderInfo.ModelName;
-                    tmpArray14[2, 0] = Resources.SerialNumberText;
-                    tmpArray14[2, 1] = this.HeaderInfo.SerialNumber;
+                    autoItems = new string[8 - autoItemsForDeadProductOffset, 2];
+                    autoItems[0, 0] = string.Empty;
+                    autoItems[0, 1] = string.Empty;
+                    autoItems[1, 0] = Resources.ModelNameText;
+                    autoItems[1, 1] = this.HeaderInfo.ModelName;
+                    autoItems[2, 0] = Resources.SerialNumberText;
+                    autoItems[2, 1] = this.HeaderInfo.SerialNumber;
                     if (autoItemsForDeadProductOffset == 0)
                     {
-                        tmpArray14[3, 0] = Resources.PSNText;
-                        tmpArray14[3, 1] = this.HeaderInfo.PSN;
+                        autoItems[3, 0] = Resources.PSNText;
+                        autoItems[3, 1] = this.HeaderInfo.PSN;
                     }
 
-                    tmpArray14[4 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
-                    tmpArray14[4 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
-                    tmpArray14[5 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
-                    tmpArray14[5 - autoItemsForDeadProductOffset, 1] = currentDateAsString;
-                    tmpArray14[6 - autoItemsForDeadProductOffset, 0] = Resources.TimeText;
-                    tmpArray14[6 - autoItemsForDeadProductOffset, 1] = currentTimeAsString;
-                    autoItems = tmpArray14;
+                    autoItems[4 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
+                    autoItems[4 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
+                    autoItems[5 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
+                    autoItems[5 - autoItemsForDeadProductOffset, 1] = currentDateAsString;
+                    autoItems[6 - autoItemsForDeadProductOffset, 0] = Resources.TimeText;
+                    autoItems[6 - autoItemsForDeadProductOffset, 1] = currentTimeAsString;
                     break;
                 case AutoInsertionType.ExistingOnDisconnection:
-                    string[,] tmpArray15 = { { " ", " " } };
-                    autoItems = tmpArray15;
+                    autoItems = new string[,] { { " ", " " } };
                     break;
                 case AutoInsertionType.EmptyOnConnection:
-                    string[,] tmpArray16 = new string[7 - autoItemsForDeadProductOffset, 2];
-                    tmpArray16[0, 0] = Resources.ModelNameText;
-                    tmpArray16[0, 1] = this.HeaderInfo.ModelName;
-                    tmpArray16[1, 0] = Resources.SerialNumberText;
-                    tmpArray16[1, 1] = this.HeaderInfo.SerialNumber;
+                    autoItems = new string[7 - autoItemsForDeadProductOffset, 2];
+                    autoItems[0, 0] = Resources.ModelNameText;
+                    autoItems[0, 1] = this.HeaderInfo.ModelName;
+                    autoItems[1, 0] = Resources.SerialNumberText;
+                    autoItems[1, 1] = this.HeaderInfo.SerialNumber;
                     if (autoItemsForDeadProductOffset == 0)
                     {
-                        tmpArray16[2, 0] = Resources.PSNText;
-                        tmpArray16[2, 1] = this.HeaderInfo.PSN;
+                        autoItems[2, 0] = Resources.PSNText;
+                        autoItems[2, 1] = this.HeaderInfo.PSN;
                     }
 
-                    tmpArray16[3 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
-                    tmpArray16[3 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
-                    tmpArray16[4 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
-                    tmpArray16[4 - autoItemsForDeadProductOffset, 1] = currentDateAsString;
-                    tmpArray16[5 - autoItemsForDeadProductOffset, 0] = Resources.TimeText;
-                    tmpArray16[5 - autoItemsForDeadProductOffset, 1] = currentTimeAsString;
-                    autoItems = tmpArray16;
+                    autoItems[3 - autoItemsForDeadProductOffset, 0] = Resources.SWVersionText;
+                    autoItems[3 - autoItemsForDeadProductOffset, 1] = this.HeaderInfo.FirmwareVersion;
+                    autoItems[4 - autoItemsForDeadProductOffset, 0] = Resources.DateText;
+                    autoItems[4 - autoItemsForDeadProductOffset, 1] = currentDateAsString;
+                    autoItems[5 - autoItemsForDeadProductOffset, 0] = Resources.TimeText;
+                    autoItems[5 - autoItemsForDeadProductOffset, 1] = currentTimeAsString;
                     break;
             }
 
@@ -561,7 +552,7 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
         /// <returns>filtered path</returns>
         private static string EliminateIllegalCharacters(string path)
         {
-            return ReplaceCharacters(path, Path.GetInvalidPathChars(), Convert.ToChar(" "));
+            return ReplaceCharacters(path, Path.GetInvalidPathChars(), ' ');
         }
 
         /// <summary>
@@ -584,7 +575,7 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
         /// <returns>fileName with replaced characters</returns>
         private static string EliminateIllegalCharactersFromFileName(string fileName)
         {
-            return EliminateIllegalCharactersFromFileName(fileName, Convert.ToChar("_"));
+            return EliminateIllegalCharactersFromFileName(fileName, '_');
         }
 
         /// <summary>
@@ -640,8 +631,7 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
             // again with path rules, where a space replaces invalid characters.
             string directory = string.Format(CultureInfo.InvariantCulture, "{0}{1:yyyy-MM-dd}\\{2}\\", this.BaseLogDirectory, date, EliminateIllegalCharactersFromFileName(model));
 
-            var sanitizedInputData = EliminateIllegalCharacters(directory);
-            return sanitizedInputData;
+            return EliminateIllegalCharacters(directory);
         }
 
         /// <summary>
