@@ -468,13 +468,13 @@ namespace Nokia.CareSuite.ServiceToolFramework
 
         private void StartUserCredentialManager()
         {
-            UserCredentialManager accountManager = new UserCredentialManager();
+            UserCredentialManager userCredentialManager = new UserCredentialManager();
 
             // subscribe for the proxy change event
-            accountManager.ProxySettingsChanged += this.OnProxySettingsChanged;
+            userCredentialManager.ProxySettingsChanged += this.OnProxySettingsChanged;
             
-            accountManager.StartService();
-            this.ApplicationCore.ServiceManager.AddService<UserCredentialManager>(accountManager);
+            userCredentialManager.StartService();
+            this.ApplicationCore.ServiceManager.AddService<UserCredentialManager>(userCredentialManager);
         }
 
         /// <summary>

@@ -279,8 +279,8 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                     return;
                 }
 
-                string actionReportLog = GetActionReportLogId(device);
-                proxy = logStorage.CreateOrReadFile(actionReportLog, savedHeaderInfo, true);
+                string savedActionReportLogId = GetActionReportLogId(device);
+                proxy = logStorage.CreateOrReadFile(savedActionReportLogId, savedHeaderInfo, true);
             }
             catch (Exception ex)
             {

@@ -153,17 +153,15 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
 
             // Example: an expanded location C:\Logs and folder ActionReport give
             // C:\Logs\ActionReport.
-            defaultFolderFromPreference = System.IO.Path.Combine(defaultFolderFromPreference, folderFromPreference);
-            return defaultFolderFromPreference;
+            return System.IO.Path.Combine(defaultFolderFromPreference, folderFromPreference);
         }
 
         private string GetUserDefinedLogLocation()
         {
-            string defaultFolderFromPreference = EnvironmentVariableExpander.Expand(PreferencesManager.GetPreference<string>(PreferenceFullNameLogLocation).Value);
+            string userFolderFromPreference = EnvironmentVariableExpander.Expand(PreferencesManager.GetPreference<string>(PreferenceFullNameLogLocation).Value);
             string folderFromPreference = PreferencesManager.GetPreference<string>(PreferenceFullNameFolder).Value;
 
-            defaultFolderFromPreference = System.IO.Path.Combine(defaultFolderFromPreference, folderFromPreference);
-            return defaultFolderFromPreference;
+            return System.IO.Path.Combine(userFolderFromPreference, folderFromPreference);
         }
 
         /// <summary>
@@ -306,9 +304,9 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
         /// </summary>
         internal ActionReportLog GetLogByLogId(string logId)
         {
-            ActionReportLog logToRetry;
-            actionReportLogs.TryGetValue(logId, out logToRetry);
-            return logToRetry;
+            ActionReportLog actionReportLog;
+            actionReportLogs.TryGetValue(logId, out actionReportLog);
+            return actionReportLog;
         }
 
         private void CreateLogForDevice(IDevice device)
@@ -583,9 +581,9 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
 
             Enabled = PreferencesManager.GetPreference<bool>(PreferenceFullNameEnabled).Value;
 
-            Preference<bool> globalEnabled = PreferencesManager.GetPreference<bool>(PreferenceFullNameUseDefaultFolder);
+            Preference<bool> useDefaultFolderPreference = PreferencesManager.GetPreference<bool>(PreferenceFullNameUseDefaultFolder);
             // A missing preference is treated as using the default folder.
-            UseDefaultFolder = globalEnabled != null ? globalEnabled.Value : true;
+            UseDefaultFolder = useDefaultFolderPreference != null ? useDefaultFolderPreference.Value : true;
 
             // Repeats what the UseDefaultFolder setter has already done.
             if (UseDefaultFolder)
@@ -627,9 +625,9 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                     {
                         System.IO.File.Delete(matchingFiles[fileCount]);
                     }
-                    catch (System.IO.IOException ioException1)
+                    catch (System.IO.IOException ioException)
                     {
-                        CareSuiteTracer<ActionReportLogManager>.WriteError(ioException1);
+                        CareSuiteTracer<ActionReportLogManager>.WriteError(ioException);
                     }
                 }
 
@@ -639,9 +637,9 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
                     // the loop goes on.
                     System.IO.Directory.Delete(subDirs[dirCount]);
                 }
-                catch (System.IO.IOException ioException2)
+                catch (System.IO.IOException ioException)
                 {
-                    CareSuiteTracer<ActionReportLogManager>.WriteError(ioException2);
+                    CareSuiteTracer<ActionReportLogManager>.WriteError(ioException);
                 }
             }
 
@@ -649,9 +647,9 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
             {
                 System.IO.Directory.Delete(path);
             }
-            catch (System.IO.IOException ioException3)
+            catch (System.IO.IOException ioException)
             {
-                CareSuiteTracer<ActionReportLog>.WriteError(ioException3);
+                CareSuiteTracer<ActionReportLog>.WriteError(ioException);
             }
         }
         #endregion

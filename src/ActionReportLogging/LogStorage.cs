@@ -126,7 +126,7 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
             {
                 // Every held proxy is written as an exit write with its own header; individual
                 // results are ignored.
-                bool writingResult = WriteFile(proxy.ActionReportLogId, proxy.HeaderInfo, false, false, out triedFilePath, true);
+                WriteFile(proxy.ActionReportLogId, proxy.HeaderInfo, false, false, out triedFilePath, true);
             }
         }
 
