@@ -55,14 +55,8 @@ namespace Nokia.CareSuite.ServiceToolFramework.ActionReportLogging
 
                     if (proxy != null)
                     {
-                        // The array is sized from one GetRows call and filled from a second, so
-                        // the row count must not change between the two calls.
-                        LogItem[] items = new LogItem[proxy.GetRows().Count];
+                        List<LogItem> logItemList = new List<LogItem>(proxy.GetRows());
 
-                        List<LogItem> logItemList = new List<LogItem>();
-                        proxy.GetRows().CopyTo(items);
-                        logItemList.AddRange(items);
-                        
                         // A new subscriber at once receives every row already held, as a read-only
                         // snapshot, raised under eventLock.
                         RefreshLogViewEvent(this, new ActionReportViewRefreshedEventArgs(logItemList.AsReadOnly()));
